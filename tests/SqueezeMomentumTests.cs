@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Tickblaze.Scripts.Api.Models;
-using Tickblaze.Scripts.Indicators;
 using Xunit;
 
 namespace Tickblaze.Scripts.Indicators.Tests;
@@ -134,9 +133,11 @@ public class SqueezeMomentumTests
     public void FewerBarsThanWarmupGiveNoAction()
     {
         var bars = Bars((15, 100));
+        var v2 = RunV2(bars);
+        var signals = RunSignals(bars);
 
-        Assert.All(Enumerable.Range(0, 15), i => Assert.Equal(0, RunV2(bars).BuilderSignal[i]));
-        Assert.All(Enumerable.Range(0, 15), i => Assert.Equal(0, RunSignals(bars).BuilderSignal[i]));
+        Assert.All(Enumerable.Range(0, 15), i => Assert.Equal(0, v2.BuilderSignal[i]));
+        Assert.All(Enumerable.Range(0, 15), i => Assert.Equal(0, signals.BuilderSignal[i]));
     }
 
     [Fact]
