@@ -48,8 +48,8 @@ public class SqueezeMomentumTests
         return bars;
     }
 
-    private static (int Bar, double Action)[] Actions(PlotSeries signal, int count) =>
-        Enumerable.Range(0, count).Where(i => signal[i] != 0).Select(i => (i, signal[i])).ToArray();
+    private static (int Bar, double Action)[] Actions(PlotSeries signal) =>
+        Enumerable.Range(0, signal.Count).Where(i => signal[i] != 0).Select(i => (i, signal[i])).ToArray();
 
     // Flat and quiet (squeeze on), a jump up and flat again, then a jump back down.
     private static BarSeries UpThenDown() => Bars((40, 100), (40, 110), (40, 100));
@@ -105,7 +105,7 @@ public class SqueezeMomentumTests
     {
         var v2 = RunV2(UpThenDown());
 
-        Assert.Equal([(41, 1), (52, 2), (81, -1), (92, -2)], Actions(v2.BuilderSignal, 120));
+        Assert.Equal([(41, 1), (52, 2), (81, -1), (92, -2)], Actions(v2.BuilderSignal));
     }
 
     [Fact]
@@ -113,7 +113,7 @@ public class SqueezeMomentumTests
     {
         var bars = UpThenDown();
 
-        Assert.Equal(Actions(RunV2(bars).BuilderSignal, 120), Actions(RunSignals(bars).BuilderSignal, 120));
+        Assert.Equal(Actions(RunV2(bars).BuilderSignal), Actions(RunSignals(bars).BuilderSignal));
     }
 
     [Fact]
@@ -124,7 +124,7 @@ public class SqueezeMomentumTests
         var bars = Bars((40, 100), (1, 110), (60, 80));
         var v2 = RunV2(bars);
 
-        Assert.Equal([(41, 1)], Actions(v2.BuilderSignal, 101));
+        Assert.Equal([(41, 1)], Actions(v2.BuilderSignal));
         Assert.Contains(Enumerable.Range(62, 39), i => v2.SqueezeState[i - 1] == 1
             && v2.SqueezeDef[i - 1] > 0 && v2.SqueezeDef[i - 1] < v2.SqueezeDef[i - 2]);
     }
@@ -147,6 +147,6 @@ public class SqueezeMomentumTests
         var v2 = RunV2(bars, lengthKC: 1);
 
         Assert.True(double.IsFinite(v2.SqueezeDef[119]));
-        Assert.Equal(Actions(v2.BuilderSignal, 120), Actions(RunSignals(bars, lengthKC: 1).BuilderSignal, 120));
+        Assert.Equal(Actions(v2.BuilderSignal), Actions(RunSignals(bars, lengthKC: 1).BuilderSignal));
     }
 }
