@@ -64,8 +64,8 @@ public class SqueezeMomentumSignals : Indicator
     /// Per-bar position and exit-sent state, read back through the previous bar on each
     /// calculation.
     /// </summary>
-    private readonly List<int>  _tdSeries = new();
-    private readonly List<bool> _esSeries = new();
+    private readonly List<int>  _tradeDirSeries = new();
+    private readonly List<bool> _exitSentSeries = new();
 
     private int    _lrN, _lrInitBar;
     private double _lrSumX, _lrSumX2, _lrDenom;
@@ -93,8 +93,8 @@ public class SqueezeMomentumSignals : Indicator
 
     protected override void Calculate(int index)
     {
-        while (_tdSeries.Count <= index) _tdSeries.Add(0);
-        while (_esSeries.Count <= index) _esSeries.Add(false);
+        while (_tradeDirSeries.Count <= index) _tradeDirSeries.Add(0);
+        while (_exitSentSeries.Count <= index) _exitSentSeries.Add(false);
 
         int warmup = Math.Max(LengthBB, LengthKC) + 1;
 
@@ -188,8 +188,8 @@ public class SqueezeMomentumSignals : Indicator
         _sqzMomS[index] = lrVal;
 
         // Only prior bars drive decisions. The bar right after warmup starts flat.
-        int    prevPos        = index > warmup     ? _tdSeries[index - 1]         : 0;
-        bool   prevExit       = index > warmup     ? _esSeries[index - 1]         : false;
+        int    prevPos        = index > warmup     ? _tradeDirSeries[index - 1]   : 0;
+        bool   prevExit       = index > warmup     ? _exitSentSeries[index - 1]   : false;
         int    prevState      = index > warmup     ? (int)_sqzSS[index - 1]       : 0;
         int    prevDeltaDir   = index > warmup + 1 ? (int)_sqzSS[index - 2]       : 0;
         double curDelta       = index > warmup     ? _sqzMomS[index - 1]          : 0.0;
@@ -221,8 +221,8 @@ public class SqueezeMomentumSignals : Indicator
             position = 0; exitSent = false;
         }
 
-        _tdSeries[index] = position;
-        _esSeries[index] = exitSent;
+        _tradeDirSeries[index] = position;
+        _exitSentSeries[index] = exitSent;
         BuilderSignal[index] = action;
     }
 
