@@ -226,7 +226,7 @@ public class SqueezeMomentumIndicator_V2 : Indicator
         int    prevPos  = index > warmup ? _tradeDirSeries[index - 1] : 0;
         bool   prevExit = index > warmup ? _exitSentSeries[index - 1] : false;
         int    prevState = index > warmup ? (int)SqueezeState[index - 1] : 0;
-        int    prevDeltaDir = index > warmup + 1 ? (int)SqueezeState[index - 2] : 0;
+        int    prevPrevState = index > warmup + 1 ? (int)SqueezeState[index - 2] : 0;
 
         double curDelta  = index > warmup ? SqueezeDef[index - 1] : 0.0;
         double prevDelta = index > warmup + 1 ? SqueezeDef[index - 2] : 0.0;
@@ -237,7 +237,7 @@ public class SqueezeMomentumIndicator_V2 : Indicator
 
         // Entry on squeeze release: on two bars back, off one bar back. Direction comes from the
         // sign of the prior bar's momentum; zero momentum gives no entry.
-        if (prevDeltaDir == 1 && prevState == -1)
+        if (prevPrevState == 1 && prevState == -1)
         {
             if (curDelta > 0)      { action = 1;  position = 1;  exitSent = false; }
             else if (curDelta < 0) { action = -1; position = -1; exitSent = false; }

@@ -191,7 +191,7 @@ public class SqueezeMomentumSignals : Indicator
         int    prevPos        = index > warmup     ? _tradeDirSeries[index - 1]   : 0;
         bool   prevExit       = index > warmup     ? _exitSentSeries[index - 1]   : false;
         int    prevState      = index > warmup     ? (int)_sqzSS[index - 1]       : 0;
-        int    prevDeltaDir   = index > warmup + 1 ? (int)_sqzSS[index - 2]       : 0;
+        int    prevPrevState  = index > warmup + 1 ? (int)_sqzSS[index - 2]       : 0;
         double curDelta       = index > warmup     ? _sqzMomS[index - 1]          : 0.0;
         double prevDelta      = index > warmup + 1 ? _sqzMomS[index - 2]          : 0.0;
 
@@ -201,7 +201,7 @@ public class SqueezeMomentumSignals : Indicator
 
         // Release is on two bars back then off one bar back. The sign of the prior momentum picks
         // the side.
-        if (prevDeltaDir == 1 && prevState == -1)
+        if (prevPrevState == 1 && prevState == -1)
         {
             if (curDelta > 0)      { action = 1;  position = 1;  exitSent = false; }
             else if (curDelta < 0) { action = -1; position = -1; exitSent = false; }
